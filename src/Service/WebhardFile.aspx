@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="WebhardFile.aspx.cs" Inherits="Service.WebhardFile" %>
