@@ -485,7 +485,7 @@ namespace Service
                 {
                     //오픈API 요청 접속 URL.
                     //우편번호 API연계. 지번번호.
-                    result = _wc.DownloadString("https://biz.epost.go.kr/KpostPortal/openapi?regkey=YOUR_EPOST_REGKEY&target=postNew&query=" + euckr(val) + "&countPerPage=50&currentPage=" + curPage);
+                    result = _wc.DownloadString(System.Configuration.ConfigurationManager.AppSettings["EPOST_URL"] + "&target=postNew&query=" + euckr(val) + "&countPerPage=50&currentPage=" + curPage);
 
                     doc.LoadXml(result);
 

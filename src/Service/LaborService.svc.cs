@@ -317,7 +317,7 @@ namespace Service
         {
         }
 
-        private string ConnectionString = "Server=tcp:db.example,1433;Initial Catalog=<database>;Persist Security Info=False;User ID=<user>;Password=<password>;MultipleActiveResultSets=False;Encrypt=True;TrustServerCertificate=False;Connection Timeout=30;";
+        private string ConnectionString = System.Configuration.ConfigurationManager.ConnectionStrings["ECONNET"].ToString();
         #endregion
     }
 }

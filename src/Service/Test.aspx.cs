@@ -97,7 +97,7 @@ namespace Service
                 {
                     try
                     {
-                        strResult = body.DownloadString("https://biz.epost.go.kr/KpostPortal/openapi?regkey=<regkey>&target=postNew&query=" + euckr(keyword) + "&countPerPage=50&currentPage=" + curr_page + "");
+                        strResult = body.DownloadString(System.Configuration.ConfigurationManager.AppSettings["EPOST_URL"] + "&target=postNew&query=" + euckr(keyword) + "&countPerPage=50&currentPage=" + curr_page + "");
 
                         Response.Write(strResult);
                     }

@@ -1,12 +1,18 @@
 // Stand-in for System.ServiceModel.Activation.ServiceRoute, compiled into the app only when it is
 // built for Mono: Mono has no ServiceRoute, and Mono's WCF cannot read a wsHttpBinding from Web.config.
 // The route hands each request to Mono's own (internal) WCF handler, SvcHttpHandler, and the service
-// host it starts takes its endpoints from Web.config, making the wsHttpBinding one itself.
+// host it starts takes its endpoints from Web.config, making the wsHttpBinding one itself. Operations run
+// with no ambient transaction (Mono does not honour TransactionScopeRequired).
 #if MONO
 using System.Collections;
 using System.Configuration;
+using System.Linq;
+using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
+using System.Transactions;
 using System.Reflection;
 using Binding = System.ServiceModel.Channels.Binding;
+using BindingParameterCollection = System.ServiceModel.Channels.BindingParameterCollection;
 using System.ServiceModel.Configuration;
 using System.Web;
 using System.Web.Routing;
@@ -91,6 +97,61 @@ namespace System.ServiceModel.Activation
                     binding = new BasicHttpBinding(e.BindingConfiguration);
                 AddServiceEndpoint(e.Contract, binding, e.Address);
             }
+            Description.Behaviors.Add(new SuppressTransactionBehavior());
+        }
+    }
+
+    // Mono 의 트랜잭션 흐름 채널은 열 때 만든 TransactionScope 를 스레드에 남기고, 닫으면 완료시킨다.
+    // 그 스레드에서 작업이 Transaction.Current 를 읽으면 예외가 나므로, 작업은 트랜잭션 없이 실행한다.
+    public class SuppressTransactionBehavior : IServiceBehavior
+    {
+        public void AddBindingParameters(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase, System.Collections.ObjectModel.Collection<ServiceEndpoint> endpoints, BindingParameterCollection bindingParameters)
+        {
+        }
+
+        public void ApplyDispatchBehavior(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
+        {
+            foreach (ChannelDispatcher cd in serviceHostBase.ChannelDispatchers.OfType<ChannelDispatcher>())
+                foreach (EndpointDispatcher ed in cd.Endpoints)
+                    foreach (DispatchOperation op in ed.DispatchRuntime.Operations)
+                        op.Invoker = new SuppressInvoker(op.Invoker);
+        }
+
+        public void Validate(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
+        {
+        }
+    }
+
+    public class SuppressInvoker : IOperationInvoker
+    {
+        private readonly IOperationInvoker inner;
+
+        public SuppressInvoker(IOperationInvoker inner)
+        {
+            this.inner = inner;
+        }
+
+        public bool IsSynchronous { get { return inner.IsSynchronous; } }
+
+        public object[] AllocateInputs()
+        {
+            return inner.AllocateInputs();
+        }
+
+        public object Invoke(object instance, object[] inputs, out object[] outputs)
+        {
+            using (new TransactionScope(TransactionScopeOption.Suppress))
+                return inner.Invoke(instance, inputs, out outputs);
+        }
+
+        public IAsyncResult InvokeBegin(object instance, object[] inputs, AsyncCallback callback, object state)
+        {
+            return inner.InvokeBegin(instance, inputs, callback, state);
+        }
+
+        public object InvokeEnd(object instance, out object[] outputs, IAsyncResult result)
+        {
+            return inner.InvokeEnd(instance, out outputs, result);
         }
     }
 }
