@@ -14,7 +14,7 @@ mkdir -p "$RUN"
 
 install() {
     local need=""
-    for p in mono-complete mono-fastcgi-server4 nginx libgdiplus postgresql; do
+    for p in mono-complete mono-fastcgi-server4 nginx libgdiplus postgresql curl openssl; do
         dpkg -s "$p" > /dev/null 2>&1 || need="$need $p"
     done
     if [ -n "$need" ]; then
@@ -41,6 +41,16 @@ wait_port() {
         sleep 1
     done
     echo "port $1 did not open" >&2; return 1
+}
+
+# Azurite 에 컨테이너를 만든다 (공유 키 서명; 계정과 키는 Azurite 의 기본값, Web.config 와 같다)
+container() {
+    local key="Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw=="
+    local date; date=$(LC_ALL=C TZ=GMT date '+%a, %d %b %Y %H:%M:%S GMT')
+    local sign; sign=$(printf 'PUT\n\n\n\n\n\n\n\n\n\n\n\nx-ms-date:%s\nx-ms-version:2018-03-28\n/devstoreaccount1/devstoreaccount1/%s\nrestype:container' "$date" "$1" \
+        | openssl dgst -sha256 -mac HMAC -macopt "hexkey:$(echo -n "$key" | base64 -d | od -An -tx1 | tr -d ' \n')" -binary | base64 -w0)
+    curl -s -o /dev/null -X PUT -H "x-ms-date: $date" -H "x-ms-version: 2018-03-28" -H "Content-Length: 0" \
+        -H "Authorization: SharedKey devstoreaccount1:$sign" "http://127.0.0.1:10000/devstoreaccount1/$1?restype=container"
 }
 
 start() {
@@ -87,6 +97,7 @@ http {
 CONF
     nginx -c "$RUN/nginx.conf"
     for port in 1433 8090 10000 9000 80; do wait_port $port; done
+    container demo-share
     # 첫 요청에서 ASP.NET 이 페이지를 컴파일한다
     curl -s -o /dev/null --max-time 300 http://localhost/default.aspx
     curl -s -o /dev/null --max-time 300 http://localhost/Service/default.aspx
@@ -100,13 +111,19 @@ stop() {
         rm -f "$RUN/$name.pid"
     done
     pkill -f fastcgi-mono-server4 2> /dev/null || true
+    pg_lsclusters -h 2> /dev/null | awk '$4 == "online" {print $1 " " $2}' | while read -r cluster; do pg_ctlcluster $cluster stop; done
 }
 
 tests() {
     start
     PGPASSWORD=econnet psql -h 127.0.0.1 -U econnet -d econnet -v ON_ERROR_STOP=1 -q -f "$ROOT/tests/data.sql"
     dotnet build "$ROOT/tests/Service.Tests.csproj" -nologo -v q
-    mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" "$ROOT/tests/bin/Service.Tests.dll"
+    local rc=0
+    mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" "$ROOT/tests/bin/Service.Tests.dll" \
+        | tee "$RUN/tests.log" || rc=$?
+    sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\).*/\1 \2 \3/p' "$RUN/tests.log" \
+        | awk '{print "xunit: " $1 - $2 - $3 " passed, " $2 + $3 " failed"}'
+    return $rc
 }
 
 case "${1:-start}" in

@@ -1,5 +1,6 @@
 -- Stand-in for the ECONNET database on SQL Server: its tables, and each stored procedure as the
 -- PostgreSQL function of the same name (see TdsServer.cs). Loaded anew by run.sh.
+SET client_min_messages = warning;
 DROP SCHEMA IF EXISTS econnet CASCADE;
 CREATE SCHEMA econnet;
 SET search_path TO econnet;
@@ -84,8 +85,8 @@ $$;
 
 CREATE FUNCTION dsbpr_timecard_mobile_select(cd_site varchar, dt_work varchar, cd_gubun varchar, no_mobile varchar, dt_insert varchar)
 RETURNS TABLE ("CD_SITE" varchar, "NO_MOBILE" varchar, "CD_GUBUN" varchar, "NO_LATITUDE" numeric, "NO_LONGITUDE" numeric,
-    "DS_ADDRESS" varchar, "DT_WORK" date, "DT_TIMEREGION" timestamp, "PIC_THUMBNAIL" bytea) LANGUAGE sql AS $$
-    SELECT t.cd_site, t.no_mobile, t.cd_gubun, t.no_latitude, t.no_longitude, t.ds_address, t.dt_work, t.dt_timeregion, t.pic_thumbnail
+    "DS_ADDRESS" varchar, "DT_WORK" date, "DT_TIMEREGION" timestamp, "PIC_TIMECARD" bytea, "PIC_THUMBNAIL" bytea) LANGUAGE sql AS $$
+    SELECT t.cd_site, t.no_mobile, t.cd_gubun, t.no_latitude, t.no_longitude, t.ds_address, t.dt_work, t.dt_timeregion, t.pic_timecard, t.pic_thumbnail
       FROM dsb_timecard t
      WHERE t.cd_site = $1 AND t.dt_work = $2::date
        AND ($3 = '' OR t.cd_gubun = $3) AND ($4 = '' OR t.no_mobile = $4)

@@ -6,6 +6,9 @@ using System.Text.RegularExpressions;
 using GST.Business;
 using GST.Library;
 
+// Mono 의 설정 읽기는 여러 스레드에서 동시에 부르면 실패하므로 차례로 돌린다
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Service.Tests
 {
     // 실행 중인 프로그램 (run.sh start) 에 붙는 클라이언트
@@ -43,7 +46,9 @@ namespace Service.Tests
 
         public static HttpClient Browser()
         {
-            return new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false });
+            HttpClient browser = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false });
+            browser.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0");
+            return browser;
         }
 
         // WebForms 의 숨은 필드 (__VIEWSTATE 등)
