@@ -95,6 +95,7 @@ http {
     }
 }
 CONF
+    [ -f /run/nginx.pid ] && nginx -s quit 2> /dev/null || true   # 패키지가 띄운 기본 nginx
     nginx -c "$RUN/nginx.conf"
     for port in 1433 8090 10000 9000 80; do wait_port $port; done
     container demo-share
