@@ -108,7 +108,7 @@ namespace DINS.Library
         #endregion
 
         #region 저장/실행
-        // 행 상태(State)에 따라 입력/삭제/수정 프로시저를 호출한다. (State 가 없으면 입력)
+        // 행마다 입력 프로시저를 호출하고 저장한 행 수를 돌려준다.
         public int SaveData(string insertSP, string deleteSP, string updateSP, string parameter)
         {
             return SaveDataOut(insertSP, deleteSP, updateSP, ref parameter);
@@ -117,14 +117,7 @@ namespace DINS.Library
         public int SaveDataOut(string insertSP, string deleteSP, string updateSP, ref string parameter)
         {
             int count = 0;
-            Run(ref parameter, row =>
-            {
-                string state = (string)row.Attribute("State");
-                string sp = state == "Deleted" ? deleteSP : state == "Modified" ? updateSP : insertSP;
-                if (!string.IsNullOrEmpty(sp))
-                    count++;
-                return sp;
-            });
+            Run(ref parameter, row => { count++; return insertSP; });
             return count;
         }
 
@@ -149,9 +142,6 @@ namespace DINS.Library
             foreach (XElement row in root.Elements("Row"))
             {
                 string spName = spOf(row);
-                if (string.IsNullOrEmpty(spName))
-                    continue;
-
                 Parameters prms = ToParameters(row, ParameterTypeEnum.Data);
                 try
                 {
