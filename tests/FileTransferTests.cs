@@ -42,7 +42,9 @@ namespace Service.Tests
             ServerFileInfo file = client.GetRemoteFileInfo(dir).Single();
             Assert.Equal("a.txt", file.FileName);
             Assert.Equal(1, file.Length);
-            Assert.Equal("/devstoreaccount1/fileroot/" + dir + "/sub/", client.GetRemoteDirectoryInfo(dir).Single().DirPathName);
+            ServerDirectoryInfo sub = client.GetRemoteDirectoryInfo(dir).Single();
+            Assert.Equal("sub", sub.DirName);
+            Assert.Equal("/devstoreaccount1/fileroot/" + dir + "/sub/", sub.DirPathName);
         }
 
         [Fact]
@@ -90,6 +92,14 @@ namespace Service.Tests
 
             client.RemoveFile(dir, "a.txt");
             Assert.Empty(Names(dir));
+
+            // 덮어쓰지 않으면 대상이 그대로 남고, 옮기기의 원본도 남는다
+            client.CreateFile(dir, "a.txt", "a", true);
+            client.CreateFile(dir, "x.txt", "x", true);
+            client.CopyFile(dir + "/a.txt", dir, "x.txt", false);
+            client.MoveFile(dir + "/a.txt", dir + "/x.txt", false);
+            Assert.Equal("x", client.ReadFile(dir, "x.txt"));
+            Assert.Equal("a", client.ReadFile(dir, "a.txt"));
         }
     }
 }

@@ -28,7 +28,7 @@ namespace Service.Tests
             return Clients.Params("@ID_USER", id, "@GUID", guid);
         }
 
-        private static string TimeCard(string mobile)
+        private static string TimeCard(string mobile, string picture = "")
         {
             clsParamBuilder build = new clsParamBuilder(clsParamBuilder.BuilderParamType.UPDATE);
             build.Add("@CD_SITE", ParameterDirection.Input, 0, 0, 0, SqlDbType.VarChar, "T01");
@@ -37,7 +37,7 @@ namespace Service.Tests
             build.Add("@NO_LATITUDE", ParameterDirection.Input, 0, 0, 0, SqlDbType.Decimal, 37.5);
             build.Add("@NO_LONGITUDE", ParameterDirection.Input, 0, 0, 0, SqlDbType.Decimal, 127.25);
             build.Add("@DS_ADDRESS", ParameterDirection.Input, 0, 0, 0, SqlDbType.NVarChar, "서초구");
-            build.Add("@PIC_TIMECARD", ParameterDirection.Input, 0, 0, 0, SqlDbType.VarBinary, "");
+            build.Add("@PIC_TIMECARD", ParameterDirection.Input, 0, 0, 0, SqlDbType.VarBinary, picture);
             build.Add("@PIC_THUMBNAIL", ParameterDirection.Input, 0, 0, 0, SqlDbType.VarBinary, "");
             build.Add("@ID_INSERT", ParameterDirection.Input, 0, 0, 0, SqlDbType.VarChar, "test");
             build.Add("@DT_TIMEREGION", ParameterDirection.Output, 0, 0, 0, SqlDbType.DateTime, "");
@@ -86,6 +86,17 @@ namespace Service.Tests
             string withTable = client.SelectDataCompressionWithTableTrace("LOGIN", "DZZPR_USERID_SELECT", Login("tuser", "tpass"), new TraceInfo());
             Assert.Equal(1, Inflate(Convert.FromBase64String(withTable)).Tables["LOGIN"].Rows.Count);
             Assert.Equal(1, Inflate(client.SelectDataCompressionByte("DZZPR_USERID_SELECT", Login("tuser", "tpass"))).Tables[0].Rows.Count);
+
+            // 사진이 든 큰 결과에서도 문자열 결과는 바이트 결과와 같은 압축 내용만 담는다
+            byte[] photo = new byte[20000];
+            new Random(1).NextBytes(photo);
+            string card = TimeCard("01055556666", Convert.ToBase64String(photo));
+            client.SaveDataOut("DSBPR_TIMECARD_MOBILE_INSERT", "", "", ref card);
+            string cards = Clients.Params("@CD_SITE", "T01", "@DT_WORK", DateTime.Today.ToString("yyyy-MM-dd"), "@CD_GUBUN", "", "@NO_MOBILE", "01055556666", "@DT_INSERT", "");
+            Assert.Equal(client.SelectDataCompressionByte("DSBPR_TIMECARD_MOBILE_SELECT", cards),
+                Convert.FromBase64String(client.SelectDataCompression("DSBPR_TIMECARD_MOBILE_SELECT", cards)));
+            Assert.Equal(client.SelectDataCompressionWithTableTraceByte("CARD", "DSBPR_TIMECARD_MOBILE_SELECT", cards, new TraceInfo()),
+                Convert.FromBase64String(client.SelectDataCompressionWithTableTrace("CARD", "DSBPR_TIMECARD_MOBILE_SELECT", cards, new TraceInfo())));
         }
 
         [Fact]
@@ -138,8 +149,9 @@ namespace Service.Tests
             Assert.StartsWith("빈 값을 입력 할 수 없습니다.", empty.Detail.ErrorMessage);
 
             DataSet ds = new DataSet();
-            var other = Assert.Throws<FaultException<ExceptionDetail>>(() => client.SelectData(ref ds, "", "NO_SUCH_PROCEDURE", ""));
-            Assert.Contains("SelectData 서비스호출중 에러가 발생하였습니다.", other.Message);
+            // 그 밖의 오류는 서버 안의 내용 (예외 메시지, 스택) 없이 보통 오류로 온다
+            var other = Assert.Throws<FaultException>(() => client.SelectData(ref ds, "", "NO_SUCH_PROCEDURE", ""));
+            Assert.DoesNotContain("SelectData 서비스호출중 에러가 발생하였습니다.", other.Message);
         }
 
         [Fact]

@@ -65,12 +65,25 @@ namespace Service.Tests
             Assert.Contains("fnDelete(\"" + name + "\")", page);
             Assert.Contains("alert('이미 존재하는 파일입니다. 삭제 및 이름변경 후 진행하십시오.');", Post(ShareA, page, "btnUpload", name, null));
 
+            // 남이 올린 파일은 지울 수 없다
+            Assert.Contains("alert('삭제 권한이 없습니다.');", Post(ShareA, page, "btnDelete", null, "other.txt"));
+            Assert.True(Container("test-share-a").GetBlockBlobReference("up/other.txt").Exists());
+
             // 다른 방문자 (쿠키 없음) 에게는 보이지 않는다
             Assert.DoesNotContain(name, Clients.Browser().GetStringAsync(Clients.Host + ShareA).Result);
 
             page = Post(ShareA, page, "btnDelete", null, name);
             Assert.DoesNotContain("fnDelete(\"" + name, page);
             Assert.False(Container("test-share-a").GetBlockBlobReference("up/" + name).Exists());
+        }
+
+        [Fact]
+        public void Upload_keeps_a_name_with_a_path_or_markup_in_the_share_and_the_page()
+        {
+            string guid = Guid.NewGuid().ToString("N");
+            string page = Post(ShareA, browser.GetStringAsync(Clients.Host + ShareA).Result, "btnUpload", "docs/R&D it's " + guid + ".txt", null);
+            Assert.True(Container("test-share-a").GetBlockBlobReference("up/R&D it's " + guid + ".txt").Exists());
+            Assert.Contains(">R&amp;D it&#39;s " + guid + ".txt</a>&nbsp;<a href='#' onclick='fnDelete(\"R&amp;D it\\u0027s " + guid + ".txt\")'>", page);
         }
 
         [Fact]
@@ -99,6 +112,10 @@ namespace Service.Tests
             Assert.Equal("내려받을 내용", Encoding.UTF8.GetString(answer.Content.ReadAsByteArrayAsync().Result).TrimStart('\uFEFF'));
 
             Assert.Equal(HttpStatusCode.NoContent, browser.GetAsync(Clients.Host + ShareR + "/none.txt").Result.StatusCode);
+
+            // 목록의 링크 그대로: 이름의 + 는 공백이 되지 않는다
+            Container("test-share-r").GetBlockBlobReference("docs/C++ " + name).UploadText("C++");
+            Assert.Equal(HttpStatusCode.OK, browser.GetAsync(Clients.Host + ShareR + "/C++%20" + name).Result.StatusCode);
         }
     }
 }

@@ -19,7 +19,7 @@ using System.Xml;
 
 namespace Service
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, IncludeExceptionDetailInFaults = true)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, IncludeExceptionDetailInFaults = false)]
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
 
     public class PelsaRa : GST_Bcc_Service
@@ -108,7 +108,7 @@ namespace Service
 
                     ms.Seek(0, SeekOrigin.Begin);
 
-                    return Convert.ToBase64String(ms.GetBuffer(), Base64FormattingOptions.None);
+                    return Convert.ToBase64String(ms.ToArray(), Base64FormattingOptions.None);
                 }
                 finally
                 {
@@ -280,7 +280,7 @@ namespace Service
 
                     ms.Seek(0, SeekOrigin.Begin);
 
-                    return Convert.ToBase64String(ms.GetBuffer(), Base64FormattingOptions.InsertLineBreaks);
+                    return Convert.ToBase64String(ms.ToArray(), Base64FormattingOptions.InsertLineBreaks);
                 }
                 finally
                 {

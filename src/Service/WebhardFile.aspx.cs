@@ -49,7 +49,7 @@ namespace Service
             if (Page.RouteData.Values["guid"] != null && Page.RouteData.Values["filename"] != null)
             {
                 string guid = Page.RouteData.Values["guid"].ToString();
-                string fname = HttpUtility.UrlDecode(Page.RouteData.Values["filename"].ToString());
+                string fname = Uri.UnescapeDataString(Page.RouteData.Values["filename"].ToString());
 
                 try
                 {
@@ -72,7 +72,7 @@ namespace Service
                         CloudBlobClient client = account.CreateCloudBlobClient();
                         CloudBlobContainer container = client.GetContainerReference(sConName);
 
-                        CloudBlockBlob blob = container.GetBlockBlobReference(sPrefix + fname);
+                        CloudBlockBlob blob = container.GetBlockBlobReference(sPrefix + fname.Substring(fname.LastIndexOfAny(new char[] { '\\', '/' }) + 1));
                         if (!blob.Exists()) throw new FileNotFoundException("File not found", fname);
 
                         byte[] byteArray = new byte[blob.Properties.Length];

@@ -19,13 +19,13 @@ using Microsoft.WindowsAzure.Storage.Blob;
 
 namespace Service
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, IncludeExceptionDetailInFaults = true)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, IncludeExceptionDetailInFaults = false)]
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
     public class FileTranfer : IFileTransferService
     {
         static string storage_name = System.Configuration.ConfigurationManager.AppSettings["STORAGE_NAME"].ToString();
         static string storage_key = System.Configuration.ConfigurationManager.AppSettings["STORAGE_KEY"].ToString();
-        static string storage_conn = "DefaultEndpointsProtocol=http;AccountName={0};AccountKey={1}";
+        static string storage_conn = "DefaultEndpointsProtocol=https;AccountName={0};AccountKey={1}";
         static string ContainerName = "fileroot";
 
         private static CloudStorageAccount CreateStorageAccountFromConnectionString(String name, String key)
@@ -337,7 +337,7 @@ namespace Service
             {
                 remotedirlist.Add(new ServerDirectoryInfo()
                 {
-                    DirName = Path.GetDirectoryName(blob.Uri.LocalPath),
+                    DirName = Path.GetFileName(Path.GetDirectoryName(blob.Uri.LocalPath)),
                     DirPathName = blob.Uri.LocalPath
                 });
             }
@@ -464,6 +464,9 @@ namespace Service
                     return;
 
                 CloudBlockBlob targetblockBlob = cloudblobcontainer.GetBlockBlobReference(TargetFileName2);
+                if (!IsOverWrite && targetblockBlob.Exists())
+                    return;
+
                 targetblockBlob.StartCopy(blockBlob);
 
             }
@@ -497,7 +500,11 @@ namespace Service
                     return;
 
                 CloudBlockBlob targetblockBlob = cloudblobcontainer.GetBlockBlobReference(TargetFileName2);
+                if (!IsOverWrite && targetblockBlob.Exists())
+                    return;
+
                 targetblockBlob.StartCopy(blockBlob);
+                WaitForCopy(targetblockBlob);
 
                 blockBlob.Delete();
 
@@ -536,6 +543,7 @@ namespace Service
 
                 CloudBlockBlob targetblockBlob = cloudblobcontainer.GetBlockBlobReference(TargetFileName2);
                 targetblockBlob.StartCopy(blockBlob);
+                WaitForCopy(targetblockBlob);
 
                 blockBlob.Delete();
 
@@ -547,6 +555,18 @@ namespace Service
             finally
             {
             }
+        }
+
+        // 복사가 끝날 때까지 기다린다 (실패하면 원본을 지우지 않도록 예외)
+        private static void WaitForCopy(CloudBlockBlob targetblockBlob)
+        {
+            while (targetblockBlob.CopyState.Status == CopyStatus.Pending)
+            {
+                System.Threading.Thread.Sleep(500);
+                targetblockBlob.FetchAttributes();
+            }
+            if (targetblockBlob.CopyState.Status != CopyStatus.Success)
+                throw new Exception("파일 복사에 실패했습니다.");
         }
 
         public void CreateFolder(string ParentDirectoryName, string DirectoryName)

@@ -131,10 +131,10 @@ namespace Service
                         {
                             string name = blob.Name;
                             name = name.Substring(name.LastIndexOf("/") + 1);
-                            sReturn += "<a href='/Service/Webhard/" + guid + "/" + HttpUtility.UrlPathEncode(name) + "'>" + name + "</a>";
+                            sReturn += "<a href='/Service/Webhard/" + guid + "/" + HttpUtility.HtmlAttributeEncode(HttpUtility.UrlPathEncode(name)) + "'>" + HttpUtility.HtmlEncode(name) + "</a>";
                             if (CD_ACCESS == "A")
                             {
-                                sReturn += "&nbsp;<a href='#' onclick='fnDelete(\"" + name + "\")'>삭제</a>";
+                                sReturn += "&nbsp;<a href='#' onclick='fnDelete(\"" + HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(name)) + "\")'>삭제</a>";
                             }
                             sReturn += "<br />";
                         }
@@ -171,7 +171,7 @@ namespace Service
                             string NM_SHARE = Convert.ToString(row["NM_SHARE"]);
                             string CD_ACCESS = Convert.ToString(row["CD_ACCESS"]);
                             string file_path = Request.Files[0].FileName;
-                            file_path = file_path.Substring(file_path.LastIndexOf("\\") + 1);
+                            file_path = file_path.Substring(file_path.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
 
                             if (CD_ACCESS != "A")
                             {
@@ -244,6 +244,10 @@ namespace Service
                         if (!blob.Exists())
                         {
                             throw new Exception("파일이 존재하지 않습니다.");
+                        }
+                        if (!blob.Metadata.ContainsKey("user") || blob.Metadata["user"] != skey)
+                        {
+                            throw new Exception("삭제 권한이 없습니다.");
                         }
 
                         blob.Delete();
