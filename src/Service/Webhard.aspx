@@ -1,4 +1,4 @@
-<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="Service/WebForm1.aspx.cs" Inherits="Service.Webhard" %>
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="Service/Webhard.aspx.cs" Inherits="Service.Webhard" %>
 
 <!DOCTYPE html>
 <html>
