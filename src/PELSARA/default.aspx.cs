@@ -1,4 +1,4 @@
-using Gst_ucc_ParamBuilder;
+using GST.Library;
 using System;
 using System.Data;
 using System.Web;

@@ -49,7 +49,3 @@ namespace GST.Library
         }
     }
 }
-
-namespace Gst_ucc_ParamBuilder
-{
-}
