@@ -468,14 +468,12 @@ namespace Service
             }
 
             string result = "";
-            WebClient _wc = null;
             XmlDocument doc = null;
             XmlNode root = null;
 
             DataTable _Table;
-            WebClient wc = new WebClient();
-            wc.Encoding = System.Text.Encoding.UTF8;
-            _wc = wc;
+            WebClient _wc = new WebClient();
+            _wc.Encoding = System.Text.Encoding.UTF8;
             doc = new XmlDocument();
             _Table = TablePost(tableName, mode);
 
@@ -577,7 +575,6 @@ namespace Service
             try
             {
 
-                Transaction tran = Transaction.Current;
                 DINS.Library.DatabaseProcess _db = new DINS.Library.DatabaseProcess();
 
                 _db.SystemCode = ConnectionString;
@@ -661,7 +658,6 @@ namespace Service
         public override int SaveDatas(SaveDataParameterType[] saveDataParameterType)
         {
 
-            Transaction tran = Transaction.Current;
             DINS.Library.DatabaseProcess _db = new DINS.Library.DatabaseProcess();
             _db.SystemCode = ConnectionString;
 
@@ -706,7 +702,6 @@ namespace Service
         public override int Execute(string ExecuteSP, string parameter)
         {
 
-            Transaction tran = Transaction.Current;
             DINS.Library.DatabaseProcess _db = new DINS.Library.DatabaseProcess();
 
             _db.SystemCode = ConnectionString;
@@ -746,7 +741,6 @@ namespace Service
         public override int ExecuteOut(string ExecuteSP, ref string parameter)
         {
 
-            Transaction tran = Transaction.Current;
             DINS.Library.DatabaseProcess _db = new DINS.Library.DatabaseProcess();
 
             _db.SystemCode = ConnectionString;

@@ -144,7 +144,6 @@ namespace Service
         {
             try
             {
-                System.Security.Principal.WindowsIdentity currentIdentity = System.Security.Principal.WindowsIdentity.GetCurrent();
 
 
 

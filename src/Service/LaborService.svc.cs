@@ -214,7 +214,6 @@ namespace Service
                 builder.Add("@DT_TIMEREGION ", System.Data.ParameterDirection.Output, 0, 0, 0, System.Data.SqlDbType.DateTime, "");
              
 
-                Transaction tran = Transaction.Current;
                 DatabaseProcess _db = new DatabaseProcess();
                 _db.SystemCode = ConnectionString;
                 _db.ConnectionOpen();
@@ -223,7 +222,7 @@ namespace Service
                 try
                 {
                     string param = builder.Render();
-                    int ret = _db.SaveDataOut("DSBPR_TIMECARD_MOBILE_INSERT", "", "", ref param);
+                    _db.SaveDataOut("DSBPR_TIMECARD_MOBILE_INSERT", "", "", ref param);
                     
                     string Get_DT_TIMEREGION = string.Empty;
                     dzz_ucc_Parameters oParm = new dzz_ucc_Parameters();

@@ -78,14 +78,12 @@ namespace Service
 
 
             String strResult = "";
-            System.Net.WebClient body = null;
             XmlDocument xmlDoc = null;
             XmlNode Root = null;
             DataTable dt_Post;
 
-            System.Net.WebClient cl = new System.Net.WebClient();
-            cl.Encoding = Encoding.UTF8;
-            body = cl;
+            System.Net.WebClient body = new System.Net.WebClient();
+            body.Encoding = Encoding.UTF8;
 
             xmlDoc = new XmlDocument();
 
