@@ -31,7 +31,7 @@ namespace Service
 
             WSHttpBinding wsHttpBinding = new WSHttpBinding();
             wsHttpBinding.Security.Mode = SecurityMode.None;
-            wsHttpBinding.MaxReceivedMessageSize = 2147483647;
+            wsHttpBinding.MaxReceivedMessageSize = int.MaxValue;
             wsHttpBinding.OpenTimeout = TimeSpan.FromSeconds(5);
             wsHttpBinding.CloseTimeout = TimeSpan.FromSeconds(5);
             wsHttpBinding.SendTimeout = TimeSpan.FromSeconds(120);
