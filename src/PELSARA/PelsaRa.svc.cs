@@ -12,7 +12,6 @@ using System.Net;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
 using System.Text;
-using System.Transactions;
 using System.Web;
 using System.Xml;
 

@@ -11,7 +11,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
-using System.Transactions;
 
 namespace Service
 {
